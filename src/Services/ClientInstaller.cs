@@ -229,7 +229,7 @@ internal sealed partial class ClientInstaller(HttpClient http)
     /// </summary>
     private static int DownloadPercent(long bytes) => (int)(bytes * 100 / (ArchiveSize + SystemSize));
 
-    private static async Task WaitWhilePausedAsync(IUpdateHost host)
+    internal static async Task WaitWhilePausedAsync(IUpdateHost host)
     {
         while (host.IsPaused)
             await Task.Delay(150, host.Token).ConfigureAwait(false);
@@ -266,7 +266,7 @@ internal sealed partial class ClientInstaller(HttpClient http)
         var seven = Path.Combine(AppContext.BaseDirectory, "Tools", "7zr.exe");
         if (File.Exists(seven))
         {
-            var process = Process.Start(new ProcessStartInfo(seven, $"x -y -bsp2 -o\"{destination}\" \"{archive}\"") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true })!;
+            var process = Process.Start(new ProcessStartInfo(seven, $"x -y -bsp1 -o\"{destination}\" \"{archive}\"") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true })!;
             // Cancellation kills the whole 7-Zip process tree so extraction stops at once.
             host.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { /* already exited */ } });
             host.SetProgress(0);

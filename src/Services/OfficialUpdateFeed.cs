@@ -14,6 +14,22 @@ internal interface IUpdateHost
     CancellationToken Token { get; }
 }
 
+/// <summary>
+/// Holds on the host's own surface alone: IsPaused is polled as the download loop does, and Token
+/// ends the wait.
+/// </summary>
+internal static class UpdateHostExtensions
+{
+    public static Task WaitForTransientServerCapacityAsync(this IUpdateHost host) =>
+        ClientInstaller.WaitWhilePausedAsync(host);
+
+    public static async Task PauseThenRunAsync(this IUpdateHost host, Func<Task> action)
+    {
+        await host.WaitForTransientServerCapacityAsync().ConfigureAwait(false);
+        await action().ConfigureAwait(false);
+    }
+}
+
 internal enum UpdateErrorKind
 {
     Connection,
