@@ -266,9 +266,9 @@ internal sealed partial class ClientInstaller(HttpClient http)
         var seven = Path.Combine(AppContext.BaseDirectory, "Tools", "7zr.exe");
         if (File.Exists(seven))
         {
-            var process = Process.Start(new ProcessStartInfo(seven, $"x -y -bsp1 -o\"{destination}\" \"{archive}\"") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true })!;
+            using var process = Process.Start(new ProcessStartInfo(seven, $"x -y -bsp1 -o\"{destination}\" \"{archive}\"") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true })!;
             // Cancellation kills the whole 7-Zip process tree so extraction stops at once.
-            host.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { /* already exited */ } });
+            using var killOnCancel = host.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { /* already exited */ } });
             host.SetProgress(0);
             host.Log("Extracting Samurai Crow and applying its configuration...");
             try
