@@ -62,12 +62,12 @@ internal sealed class ConfigService
         // Logged only when a non-blank value was replaced.
         if (!string.IsNullOrWhiteSpace(c.ServerUrl) && server != c.ServerUrl)
             log("Insecure ServerUrl ignored. Only an HTTPS URL without credentials or a query is supported.");
-        var server2 = server.TrimEnd('/');
+        var serverUrl = server.TrimEnd('/');
         var customUpdateKey = string.IsNullOrWhiteSpace(c.ManifestPublicKey)
-            ? (string?)null : c.ManifestPublicKey;
+            ? null : c.ManifestPublicKey;
         // Official mode requires both the default server and no custom key. It then ignores
         // ManifestUrl, uses the built-in key and forces launcher updates on.
-        var offical = customUpdateKey == null && server2.Equals(DefaultServerUrl, StringComparison.OrdinalIgnoreCase);
+        var official = customUpdateKey == null && serverUrl.Equals(DefaultServerUrl, StringComparison.OrdinalIgnoreCase);
         var gameExecutable = string.IsNullOrWhiteSpace(c.GameExecutable) ? @"system\L2.exe" : c.GameExecutable;
         var path = ResolveGamePath(c.GamePath, executableDirectory);
         // A saved GamePath overrides the result above if its executable exists, a custom key is
@@ -83,10 +83,10 @@ internal sealed class ConfigService
             GamePath = path,
             GameExecutable = gameExecutable,
             GameParameters = c.GameParameters ?? "IP=127.0.0.1",
-            ServerUrl = server2,
-            ManifestUrl = offical ? "https://game-server.example/alpha/downloads/client-updates/manifest.json"
-                                  : EnforceHttps(c.ManifestUrl, server2 + "/manifest.json"),
-            ManifestPublicKey = offical ? "-----BEGIN PUBLIC KEY-----\n" +
+            ServerUrl = serverUrl,
+            ManifestUrl = official ? "https://game-server.example/alpha/downloads/client-updates/manifest.json"
+                                   : EnforceHttps(c.ManifestUrl, serverUrl + "/manifest.json"),
+            ManifestPublicKey = official ? "-----BEGIN PUBLIC KEY-----\n" +
                 "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAv/vuOkrs6b3Dc0htX6HM\n" +
                 "RnYL4H10Tm8kUh9bM2T3vR/I3dwWVASL23cimKhfLoj7jsTg2G7SnZVIyxVaCkFZ\n" +
                 "2HM09zGj7E8nBb6322zJx86yXntRRvusuFXZ8yljeQKjqrRpHVzyju+iVWx5jmAb\n" +
@@ -97,8 +97,8 @@ internal sealed class ConfigService
                 "sQRUaKlcJt3iwMjnSskXZexkboIs0LdSz0lR57HVPPfmpt5jcLYzzyq2UE0XYxXI\n" +
                 "weHmXLOPtzo2q0UR7CMQoTiFp+k5nXbdKFwl/+76l2DJAgMBAAE=\n" +
                 "-----END PUBLIC KEY-----" : customUpdateKey,
-            EnableLauncherUpdates = offical || c.EnableLauncherUpdates,
-            UseOfficialUpdates = offical,
+            EnableLauncherUpdates = official || c.EnableLauncherUpdates,
+            UseOfficialUpdates = official,
             UseLocalServer = c.UseLocalServer
         };
     }
