@@ -86,17 +86,7 @@ internal sealed class ConfigService
             ServerUrl = serverUrl,
             ManifestUrl = official ? "https://game-server.example/alpha/downloads/client-updates/manifest.json"
                                    : EnforceHttps(c.ManifestUrl, serverUrl + "/manifest.json"),
-            ManifestPublicKey = official ? "-----BEGIN PUBLIC KEY-----\n" +
-                "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAv/vuOkrs6b3Dc0htX6HM\n" +
-                "RnYL4H10Tm8kUh9bM2T3vR/I3dwWVASL23cimKhfLoj7jsTg2G7SnZVIyxVaCkFZ\n" +
-                "2HM09zGj7E8nBb6322zJx86yXntRRvusuFXZ8yljeQKjqrRpHVzyju+iVWx5jmAb\n" +
-                "lzljVZiBxmgtaMAdfNx6XwB/QCop54AZPF0pkZQAt7MAejzI+ERLHtNFcTPLNwSs\n" +
-                "OkTJqLKl/Kc32SYzd1SFVQnUG+IbDO1TKGpKrndrpuTt7czfrktKgIkYme3gOHbs\n" +
-                "/cj8DGLRQqCvoxbNCw3s0B4c5bd0ufdHR1L44yPlQSlhP5+xFKICr+b2JhRJFs4L\n" +
-                "ThKnBPfVwh+2N3YvbrwqBD/mmgAdQpEGD/Bmu+lR8iag8X7Z0gWDMcJ+xxzJSN2h\n" +
-                "sQRUaKlcJt3iwMjnSskXZexkboIs0LdSz0lR57HVPPfmpt5jcLYzzyq2UE0XYxXI\n" +
-                "weHmXLOPtzo2q0UR7CMQoTiFp+k5nXbdKFwl/+76l2DJAgMBAAE=\n" +
-                "-----END PUBLIC KEY-----" : customUpdateKey,
+            ManifestPublicKey = official ? OfficialUpdateFeed.PublicKey : customUpdateKey,
             EnableLauncherUpdates = official || c.EnableLauncherUpdates,
             UseOfficialUpdates = official,
             UseLocalServer = c.UseLocalServer
