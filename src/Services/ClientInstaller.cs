@@ -152,15 +152,14 @@ internal sealed partial class ClientInstaller(HttpClient http)
         long existing = 0;
         if (File.Exists(archive))
         {
-            var expected = size;
             existing = new FileInfo(archive).Length;
-            if (existing > expected)
+            if (existing > size)
             {
                 File.Delete(archive);   // never resume a longer file from a different source
                 existing = 0;
             }
         }
-        host.Log($"Waiting for a fast download stream from the download server."); host.SetProgress(DownloadPercent(precedingBytes));
+        host.Log("Waiting for a fast download stream from the download server."); host.SetProgress(DownloadPercent(precedingBytes));
         while (true)
         {
             host.Token.ThrowIfCancellationRequested();
@@ -191,7 +190,7 @@ internal sealed partial class ClientInstaller(HttpClient http)
                 var buffer = new byte[256 * 1024];
                 int bytes; const int minimumRangeSpeed = 256 * 1024;
                 var global = Stopwatch.StartNew(); var sample = Stopwatch.StartNew(); long sampleBytes = received;
-                bool slowed = false, transferred = false;
+                bool slowed = false;
                 while ((bytes = await remote.ReadAsync(buffer, host.Token).ConfigureAwait(false)) > 0)
                 {
                     // A pause holds the open connection between chunks rather than closing it.
@@ -214,9 +213,7 @@ internal sealed partial class ClientInstaller(HttpClient http)
                 }
                 // Only an exact byte count ends the download. A dropped or short stream resumes
                 // from received after 10 s.
-                if (received == size)
-                    transferred = true;
-                if (transferred) return;
+                if (received == size) return;
                 existing = received;
                 host.Log($"The current download stream ended at {received:N0} bytes. Retrying soon...");
                 await Task.Delay(TimeSpan.FromSeconds(10), host.Token).ConfigureAwait(false);
