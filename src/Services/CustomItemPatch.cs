@@ -62,7 +62,7 @@ namespace WelnoRo.Services
             // All files are checked before any is written, so an unrecognised file stops the patch
             // with nothing changed.
             var checkedFiles = new List<(PatchFile File, string DestinationPath)>();
-            var hasTransaction = false;
+            var foundOriginalFile = false;
             foreach (var file in files)
             {
                 token.ThrowIfCancellationRequested();
@@ -80,7 +80,7 @@ namespace WelnoRo.Services
                 // Set even when the file is already patched. It records that a game file with an
                 // original was found.
                 if (file.Original != null)
-                    hasTransaction = true;
+                    foundOriginalFile = true;
                 if (File.Exists(destination))
                 {
                     string hash;
@@ -106,7 +106,7 @@ namespace WelnoRo.Services
             }
 
             // Without any file that has an original, the folder is not treated as this game.
-            if (!hasTransaction)
+            if (!foundOriginalFile)
                 throw new LauncherError(
                     "The game folder is missing the Samurai Crow language files.");
             foreach (var (file, destination) in checkedFiles)
